@@ -7,6 +7,13 @@ using UnityEngine.Networking;
 
 namespace DorriZo.Components
 {
+    public enum ReloadMode
+    {
+        Auto,
+        Manual,
+        Both
+    }
+
     // Tracks shots fired and, on the server, starts the reload on the Weapon state machine
     // after the grace period without primary input or when the ammo runs out.
     public class ReloadController : NetworkBehaviour

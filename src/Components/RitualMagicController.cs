@@ -5,6 +5,12 @@ using UnityEngine.Networking;
 
 namespace DorriZo.Components
 {
+    public enum RitualMagicSource
+    {
+        Gourd,
+        SpiritPact
+    }
+
     // Applies Ritual Magic stacks per source with their own caps and expiry, and heals the
     // body on the server every tick while the buff is active.
     public class RitualMagicController : MonoBehaviour

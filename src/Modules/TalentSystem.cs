@@ -4,6 +4,14 @@ using UnityEngine;
 
 namespace DorriZo.Modules
 {
+    internal enum ObrenoTalent
+    {
+        SpiritsChosen,
+        WekonosWrath,
+        WekonosHarvest,
+        WekonosCurse
+    }
+
     /// <summary>
     /// Finds the talent a body has chosen by looking for the GenericSkill whose skillName is
     /// "Talent".

@@ -127,7 +127,7 @@ namespace DorriZo.SkillStates
             };
             ProjectileManager.instance.FireProjectile(info);
             Sounds.Play(Sounds.WeaponRetrieve, base.gameObject);
-            ActivationLog.Projectile(nameof(ObrenoSnakeTossProjectile), origin, dir,
+            ActivationLog.Projectile("ObrenoSnakeTossProjectile", origin, dir,
                 base.characterBody.damage * Projectiles.SnakeTossDamageCoefficient,
                 Projectiles.SnakeTossSpeed, base.characterBody);
             ActivationLog.OnExit("Reload", "SnakeTossRelease", base.characterBody);

@@ -62,7 +62,7 @@ namespace DorriZo.SkillStates
                         speedOverride = DreadSerpent.ThrowSpeed
                     };
                     ProjectileManager.instance.FireProjectile(info);
-                    ActivationLog.Projectile(nameof(ObrenoDreadSerpentProjectile), origin, aim.direction, 0f, DreadSerpent.ThrowSpeed, base.characterBody);
+                    ActivationLog.Projectile("ObrenoDreadSerpentProjectile", origin, aim.direction, 0f, DreadSerpent.ThrowSpeed, base.characterBody);
                 }
             }
         }

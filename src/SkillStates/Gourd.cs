@@ -62,7 +62,7 @@ namespace DorriZo.SkillStates
                     };
                     ProjectileManager.instance.FireProjectile(info);
                     Sounds.Play(Sounds.GourdThrow, base.gameObject);
-                    ActivationLog.Projectile(nameof(ObrenoGourdProjectile), origin, aim.direction, 0f, Gourd.ThrowSpeed, base.characterBody);
+                    ActivationLog.Projectile("ObrenoGourdProjectile", origin, aim.direction, 0f, Gourd.ThrowSpeed, base.characterBody);
                 }
             }
         }
