@@ -27,6 +27,7 @@ foreach (SurvivorDef survivor in ContentManager.survivorDefs)
     }
     SkillLocator.PassiveSkill passive = survivor.bodyPrefab.GetComponent<SkillLocator>().passiveSkill;
     Console.WriteLine($"  Passive: {Language.GetString(passive.skillNameToken)}");
+    Console.WriteLine("  Primary: " + Language.GetString(survivor.bodyPrefab.GetComponent<SkillLocator>().primary.skillFamily.variants[0].skillDef.skillDescriptionToken));
 }
 foreach (GameObject master in ContentManager.masterPrefabs) Console.WriteLine("Master: " + master.name);
 foreach (BuffDef buff in ContentManager.buffDefs) Console.WriteLine("Buff: " + buff.name);
