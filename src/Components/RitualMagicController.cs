@@ -45,16 +45,19 @@ namespace DorriZo.Components
             // Expired per-source counts are cleared before reading them.
             ClearExpiredSourceStacks();
             int currentStacks = GetSourceStacks(source);
-            // At the cap, one existing stack is replaced with a fresh-duration one. If the body's
-            // buff ran out while the source count didn't, the counted stacks are re-added instead.
+            // At the cap, each of the source's stacks is replaced with a fresh-duration one. If the
+            // body's buff ran out while the source count didn't, the counted stacks are re-added instead.
             // A cap of zero or less adds nothing but still refreshes expiry and returns true.
             if (currentStacks >= maxStacksForSource)
             {
                 // At the cap: refresh the duration instead of adding more stacks.
                 if (body.GetBuffCount(Buffs.RitualMagic) > 0)
                 {
-                    body.RemoveOldestTimedBuff(Buffs.RitualMagic);
-                    body.AddTimedBuff(Buffs.RitualMagic, duration);
+                    for (int i = 0; i < currentStacks; i++)
+                    {
+                        body.RemoveOldestTimedBuff(Buffs.RitualMagic);
+                        body.AddTimedBuff(Buffs.RitualMagic, duration);
+                    }
                 }
                 else
                 {
