@@ -54,6 +54,11 @@ namespace DorriZo.Components
 
         void Update()
         {
+            // Manual half of ReloadMode.Both: the key only counts on the body's authority.
+            if (mode == ReloadMode.Auto || !body || !Util.HasEffectiveAuthority(body.gameObject))
+                return;
+            if (Input.GetKeyDown(manualKey))
+                CmdManualReload();
         }
 
         void FixedUpdate()
@@ -116,6 +121,9 @@ namespace DorriZo.Components
         [Command]
         public void CmdManualReload()
         {
+            // Same start as the automatic path, once a shot was fired since the last reload.
+            if (shotsFiredSinceReload > 0)
+                TriggerReload();
         }
 
         private void TriggerReload()
