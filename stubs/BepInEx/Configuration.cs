@@ -116,15 +116,10 @@ namespace BepInEx.Configuration
         internal override Type SettingType => typeof(T);
     }
 
+    // The plug-in only reads a shortcut; nothing makes one, so it is always the empty default.
     public struct KeyboardShortcut
     {
-        public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
-        {
-            MainKey = mainKey;
-            modifiers_ = modifiers;
-        }
-        readonly KeyCode[] modifiers_;
         public KeyCode MainKey { get; }
-        public IEnumerable<KeyCode> Modifiers => modifiers_ ?? Array.Empty<KeyCode>();
+        public IEnumerable<KeyCode> Modifiers => Array.Empty<KeyCode>();
     }
 }

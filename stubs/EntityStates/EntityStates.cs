@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Stun, Frozen, Death }
 
     // Keeps the type's name (serialised, so prefab clones carry it) and resolves it back on use.
     [Serializable]
@@ -25,7 +25,6 @@ namespace EntityStates
                         if ((type = asm.GetType(typeName)) != null) break;
                 return type;
             }
-            set { type = value; typeName = value?.FullName; }
         }
 
         internal EntityState Create() =>
@@ -64,7 +63,6 @@ namespace EntityStates
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
-        public virtual void Update() { }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
 
         protected Transform GetModelTransform() => modelLocator ? modelLocator.modelTransform : null;
@@ -167,7 +165,7 @@ namespace EntityStates
             if (fixedAge >= stunDuration) outer.SetNextStateToMain();
         }
 
-        // A newer stun (or death) may replace this one; skills and pain may not.
+        // A newer stun (or death) may replace this one; skills may not.
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Stun;
     }
 }
@@ -220,7 +218,6 @@ namespace RoR2
             return true;
         }
 
-        // Immediate switch: the old state exits, the new one enters now.
         public void SetState(EntityState newState)
         {
             nextState = null;
@@ -235,7 +232,5 @@ namespace RoR2
             if (nextState != null) SetState(nextState);
             state?.FixedUpdate();
         }
-
-        void Update() => state?.Update();
     }
 }

@@ -43,12 +43,6 @@ namespace R2API.Utils
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]
     public class NetworkCompatibility : Attribute
     {
-        public NetworkCompatibility(CompatibilityLevel compatibility, VersionStrictness versionStrictness)
-        {
-            Compatibility = compatibility;
-            VersionStrictness = versionStrictness;
-        }
-        public CompatibilityLevel Compatibility { get; }
-        public VersionStrictness VersionStrictness { get; }
+        public NetworkCompatibility(CompatibilityLevel compatibility, VersionStrictness versionStrictness) { }
     }
 }

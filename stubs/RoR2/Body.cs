@@ -80,9 +80,6 @@ namespace RoR2
             return BodyIndex.None;
         }
 
-        public static GameObject GetBodyPrefab(BodyIndex index) =>
-            index >= 0 && (int)index < prefabs.Length ? prefabs[(int)index] : null;
-
         // Called by ContentManager.LoadContent; the index is written on each prefab's body, so clones carry it.
         internal static void Register(GameObject[] bodyPrefabs)
         {
@@ -151,8 +148,6 @@ namespace RoR2
         public float baseJumpPower = 15f;
         public int baseJumpCount = 1;
         public bool autoCalculateLevelStats;
-        public float levelMaxHealth, levelRegen, levelDamage, levelArmor;
-        public float level = 1f;
 
         public float maxHealth { get; private set; }
         public float regen { get; private set; }
@@ -163,11 +158,9 @@ namespace RoR2
         public float crit { get; private set; }
         public float critMultiplier { get; private set; } = 2f;
         public float jumpPower { get; private set; }
-        public int maxJumpCount { get; private set; }
         public bool isSprinting { get; set; }
         public CharacterMaster master { get; internal set; }
 
-        // An elite is a body carrying a buff that belongs to an elite.
         public bool isElite
         {
             get
@@ -222,26 +215,17 @@ namespace RoR2
 
         void RecalculateStatsBody()
         {
-            if (autoCalculateLevelStats)
-            {
-                levelMaxHealth = baseMaxHealth * 0.3f;
-                levelRegen = baseRegen * 0.2f;
-                levelDamage = baseDamage * 0.2f;
-                levelArmor = 0f;
-            }
-            float lv = level - 1f;
             var args = new RecalculateStatsAPI.StatHookEventArgs();
             RecalculateStatsAPI.Raise(this, args);
-            maxHealth = baseMaxHealth + levelMaxHealth * lv;
-            regen = baseRegen + levelRegen * lv;
-            damage = baseDamage + levelDamage * lv;
+            maxHealth = baseMaxHealth;
+            regen = baseRegen;
+            damage = baseDamage;
             attackSpeed = baseAttackSpeed;
             moveSpeed = baseMoveSpeed * (HasBuff(RoR2Content.Buffs.Slow50) ? 0.5f : 1f);
-            armor = baseArmor + levelArmor * lv + args.armorAdd;
+            armor = baseArmor + args.armorAdd;
             crit = baseCrit;
             critMultiplier = 2f;
             jumpPower = baseJumpPower;
-            maxJumpCount = baseJumpCount;
             // No items in the stand-in, so every skill's cooldown scale comes out as 1.
             SkillLocator skills = skillLocator;
             if (skills)
@@ -252,7 +236,6 @@ namespace RoR2
 
         public bool RollCrit() => UnityEngine.Random.value * 100f < crit;
 
-        // Buffs: a count per catalog index; timed stacks each keep their own timer.
         int[] buffs = new int[0];
         sealed class TimedBuff { public BuffIndex index; public float timer; }
         readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
@@ -352,7 +335,7 @@ namespace RoR2
             float dealt = Mathf.Max(0f, damageInfo.damage * factor);
             health = Mathf.Max(0f, health - dealt);
             if (alive) return;
-            GlobalEventManager.RaiseCharacterDeath(new DamageReport(damageInfo, this, dealt));
+            GlobalEventManager.RaiseCharacterDeath(new DamageReport(damageInfo, this));
             EntityStateMachine machine = EntityStateMachine.FindByCustomName(gameObject, "Body");
             if (!machine) return;
             CharacterDeathBehavior death = GetComponent<CharacterDeathBehavior>();
@@ -403,7 +386,6 @@ namespace RoR2
         }
 
         public CharacterBody GetBody() => body;
-        public GameObject GetBodyObject() => body ? body.gameObject : null;
     }
 
     public struct LayerIndex

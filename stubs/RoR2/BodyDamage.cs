@@ -32,17 +32,11 @@ namespace RoR2
 
     public class DamageReport
     {
-        public readonly DamageInfo damageInfo;
-        public readonly HealthComponent victim;
         public readonly CharacterBody victimBody;
         public readonly CharacterBody attackerBody;
-        public readonly float damageDealt;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim)
         {
-            this.damageInfo = damageInfo;
-            this.victim = victim;
-            this.damageDealt = damageDealt;
             victimBody = victim ? victim.body : null;
             attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
         }

@@ -36,8 +36,6 @@ namespace RoR2.ContentManagement
     public class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> assets = new List<T>();
-        public int Length => assets.Count;
-        public T this[int i] => assets[i];
         public void Add(T[] newAssets) => assets.AddRange(newAssets);
         internal void CopyFrom(NamedAssetCollection<T> other) { assets.Clear(); assets.AddRange(other.assets); }
         public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
@@ -47,7 +45,6 @@ namespace RoR2.ContentManagement
     public class ContentPack
     {
         string _identifier;
-        public string identifier => _identifier;
 
         public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
@@ -100,7 +97,6 @@ namespace RoR2.ContentManagement
         public static GameObject[] bodyPrefabs = new GameObject[0];
         public static GameObject[] masterPrefabs = new GameObject[0];
         public static SkillDef[] skillDefs = new SkillDef[0];
-        public static SkillFamily[] skillFamilies = new SkillFamily[0];
         public static GameObject[] projectilePrefabs = new GameObject[0];
         public static EffectDef[] effectDefs = new EffectDef[0];
         public static BuffDef[] buffDefs = new BuffDef[0];
@@ -130,7 +126,6 @@ namespace RoR2.ContentManagement
             bodyPrefabs = packs.SelectMany(c => c.bodyPrefabs).ToArray();
             masterPrefabs = packs.SelectMany(c => c.masterPrefabs).ToArray();
             skillDefs = packs.SelectMany(c => c.skillDefs).ToArray();
-            skillFamilies = packs.SelectMany(c => c.skillFamilies).ToArray();
             projectilePrefabs = packs.SelectMany(c => c.projectilePrefabs).ToArray();
             effectDefs = packs.SelectMany(c => c.effectDefs).ToArray();
             buffDefs = packs.SelectMany(c => c.buffDefs).ToArray();

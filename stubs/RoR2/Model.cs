@@ -183,7 +183,7 @@ namespace RoR2
     // Bullseye hurt boxes of live bodies on the masked teams, within distance and angle of the search ray, in sight.
     public class BullseyeSearch
     {
-        public enum SortMode { None, Distance, Angle }
+        public enum SortMode { Distance, Angle }
 
         public TeamMask teamMaskFilter;
         public bool filterByLoS = true;

@@ -13,7 +13,6 @@ namespace RoR2
             bool wasDown;
 
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) => down = newState;
             internal void Advance() => wasDown = down;
         }

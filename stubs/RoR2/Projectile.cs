@@ -22,7 +22,6 @@ namespace RoR2
         public float radius, baseDamage, procCoefficient = 1f;
         public bool crit;
         public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
 
         public void Fire()
         {
@@ -38,7 +37,7 @@ namespace RoR2
                 {
                     attacker = attacker, inflictor = inflictor, damage = baseDamage, crit = crit,
                     procCoefficient = procCoefficient, position = hurtBox.transform.position,
-                    damageType = damageType, damageColorIndex = damageColorIndex,
+                    damageType = damageType,
                 });
             }
         }
@@ -63,7 +62,6 @@ namespace RoR2.Projectile
     {
         public static ProjectileManager instance { get; } = new ProjectileManager();
 
-        // Instantiates the projectile and hands it its owner, team, damage and speed before it flies.
         public void FireProjectile(FireProjectileInfo info)
         {
             if (!info.projectilePrefab) return;
@@ -82,7 +80,6 @@ namespace RoR2.Projectile
             {
                 if (info.damage != 0f) damage.damage = info.damage;
                 damage.crit = info.crit;
-                damage.force = info.force;
             }
             ProjectileSimple simple = projectile.GetComponent<ProjectileSimple>();
             if (simple)
@@ -173,7 +170,6 @@ namespace RoR2.Projectile
         }
     }
 
-    // Follows its projectile; goes when the projectile is gone.
     public class ProjectileGhostController : MonoBehaviour
     {
         internal Transform authorityTransform;
@@ -215,9 +211,7 @@ namespace RoR2.Projectile
     {
         public float damage;
         public bool crit;
-        public float force;
         public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
     }
 
     static class ProjectileHit
@@ -235,7 +229,6 @@ namespace RoR2.Projectile
                 procCoefficient = procCoefficient * (controller ? controller.procCoefficient : 1f),
                 position = position,
                 damageType = damage ? damage.damageType : default,
-                damageColorIndex = damage ? damage.damageColorIndex : default,
             };
         }
 
@@ -284,7 +277,7 @@ namespace RoR2.Projectile
             {
                 attacker = d.attacker, inflictor = gameObject, teamIndex = controller ? controller.teamIndex : TeamIndex.None,
                 position = impact.point, radius = blastRadius, baseDamage = d.damage, crit = d.crit,
-                procCoefficient = d.procCoefficient, damageType = d.damageType, damageColorIndex = d.damageColorIndex,
+                procCoefficient = d.procCoefficient, damageType = d.damageType,
             }.Fire();
             ProjectileHit.Effect(impactEffect, impact);
             Destroy(gameObject);

@@ -61,10 +61,8 @@ namespace RoR2.Skills
         }
 
         public Variant[] variants = Array.Empty<Variant>();
-        public uint defaultVariantIndex;
 
-        public SkillDef defaultSkillDef =>
-            variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
+        public SkillDef defaultSkillDef => variants != null && variants.Length > 0 ? variants[0].skillDef : null;
     }
 }
 
@@ -76,7 +74,7 @@ namespace RoR2
 
     public class GenericSkill : MonoBehaviour
     {
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Network, Replacement, Contextual }
+        public enum SkillOverridePriority { Upgrade, Contextual }
 
         public string skillName;
         public SkillFamily skillFamily;
@@ -93,7 +91,6 @@ namespace RoR2
             new List<(object, SkillDef, SkillOverridePriority)>();
 
         public CharacterBody characterBody => body ? body : (body = GetComponent<CharacterBody>());
-        public SkillDef baseSkill { get { Init(); return baseDef; } }
         public SkillDef skillDef { get { Init(); return current; } }
         public int maxStock => skillDef ? skillDef.baseMaxStock : 0;
 

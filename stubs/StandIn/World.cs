@@ -25,10 +25,8 @@ namespace StandIn
 
         static void Frame()
         {
-            Time.frameCount++;
-            Time.deltaTime = Time.fixedDeltaTime = Time.unscaledDeltaTime = FrameTime;
+            Time.deltaTime = Time.fixedDeltaTime = FrameTime;
             Time.time += FrameTime;
-            Time.fixedTime = Time.unscaledTime = Time.time;
             RunStarts();
             Broadcast("FixedUpdate");
             Physics.Simulate(FrameTime);
@@ -209,7 +207,7 @@ namespace StandIn
 
         static GameObject CreateCopies(GameObject source, Transform parent, Dictionary<Object, Object> map, bool live)
         {
-            var go = new GameObject(source.name, live) { layer = source.layer, tag = source.tag };
+            var go = new GameObject(source.name, live) { layer = source.layer };
             go.SetActive(source.activeSelf);
             map[source] = go;
             Transform t = go.transform, st = source.transform;

@@ -20,13 +20,11 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal string layerName, stateName;
         public int shortNameHash { get; internal set; }
         public int fullPathHash { get; internal set; }
         public float length { get; internal set; }
         public float normalizedTime { get; internal set; }
         public float speed { get; internal set; }
-        public bool IsName(string name) => stateName != null && (name == stateName || name == layerName + "." + stateName);
     }
 
     public class Animator : Behaviour
@@ -86,8 +84,6 @@ namespace UnityEngine
         public float GetFloat(string name) => parameters.TryGetValue(name, out var v) ? v : 0f;
         public void SetBool(string name, bool value) => parameters[name] = value ? 1f : 0f;
         public bool GetBool(string name) => GetFloat(name) != 0f;
-        public void SetInteger(string name, int value) => parameters[name] = value;
-        public int GetInteger(string name) => (int)GetFloat(name);
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) =>
             GoTo(stateName, layer, float.IsInfinity(normalizedTime) ? 0f : normalizedTime, 0f);
@@ -123,7 +119,7 @@ namespace UnityEngine
             string layerName = layerDefs[layer].name;
             return new AnimatorStateInfo
             {
-                layerName = layerName, stateName = l.state.name, length = l.state.length, normalizedTime = l.time, speed = speed,
+                length = l.state.length, normalizedTime = l.time, speed = speed,
                 shortNameHash = StringToHash(l.state.name), fullPathHash = StringToHash(layerName + "." + l.state.name)
             };
         }
@@ -136,7 +132,6 @@ namespace UnityEngine
             return new[] { new AnimatorClipInfo { clip = clip, weight = 1f } };
         }
 
-        // Advances every layer's state time; a state that ends with a `next` state moves on to it.
         public void Update(float deltaTime)
         {
             for (int i = 0; i < Layers.Length; i++)

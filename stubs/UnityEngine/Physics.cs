@@ -5,8 +5,8 @@ using static System.MathF;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
+    public enum ForceMode { Acceleration }
 
     public struct LayerMask
     {
@@ -21,7 +21,6 @@ namespace UnityEngine
         public Vector3 origin;
         public Vector3 direction { get => dir; set => dir = value.normalized; }
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; dir = direction.normalized; }
-        public Vector3 GetPoint(float distance) => origin + dir * distance;
     }
 
     public struct RaycastHit
@@ -29,7 +28,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public struct ContactPoint { public Vector3 point, normal; }
@@ -39,8 +37,6 @@ namespace UnityEngine
     {
         public Collider collider;
         public ContactPoint[] contacts;
-        public GameObject gameObject => collider ? collider.gameObject : null;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public abstract class Collider : Component
@@ -98,17 +94,12 @@ namespace UnityEngine
     {
         public Vector3 velocity, angularVelocity;
         public bool useGravity = true, isKinematic, detectCollisions = true;
-        public float mass = 1f;
 
         // Applied at once: src calls it from FixedUpdate, before the physics step.
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        public void AddForce(Vector3 force, ForceMode mode)
         {
             if (isKinematic) return;
-            float dt = Time.fixedDeltaTime;
-            velocity += mode == ForceMode.Force ? force * (dt / mass)
-                : mode == ForceMode.Acceleration ? force * dt
-                : mode == ForceMode.Impulse ? force / mass
-                : force;
+            velocity += force * Time.fixedDeltaTime;
         }
     }
 

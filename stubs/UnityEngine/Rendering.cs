@@ -14,10 +14,10 @@ namespace UnityEngine.Rendering
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp }
+    public enum FilterMode { Bilinear }
     public enum LightType { Point }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
 
     public class Shader : Object
     {
@@ -59,14 +59,11 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
         public void SetInt(string name, int value) => floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -97,7 +94,6 @@ namespace UnityEngine
 
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
 
         public void SetPixels(Color[] colors)
         {
@@ -105,7 +101,6 @@ namespace UnityEngine
             Array.Copy(colors, pixels, pixels.Length);
         }
 
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         // Pixels are kept as set; there is no GPU copy to upload.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
@@ -143,15 +138,8 @@ namespace UnityEngine
 
     public class Mesh : Object { }
 
-    public class MeshFilter : Component
-    {
-        public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
-    }
-
     public class Renderer : Component
     {
-        [SerializeField] bool m_Enabled = true;
         [SerializeField] Material[] m_Materials = new Material[0];
         [SerializeField] Vector3 m_BoundsCenter, m_BoundsSize;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
@@ -159,7 +147,6 @@ namespace UnityEngine
         // Materials this renderer made (or was handed through material/materials): not copied again.
         readonly List<Material> owned = new List<Material>();
 
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); }
 
         public Material sharedMaterial
@@ -232,8 +219,6 @@ namespace UnityEngine
             m_Positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPositions(Vector3[] positions) { m_Positions = (Vector3[])positions.Clone(); ownPositions = true; }
     }
 
     public class ParticleSystem : Component
@@ -241,19 +226,13 @@ namespace UnityEngine
         [SerializeField] float m_StartSize = 1f, m_StartSpeed = 1f;
         [SerializeField] Color m_StartColor = Color.white;
         [SerializeField] bool m_ColorOverLifetime;
-        public bool playOnAwake = true;
-        int playState; // 0 as set up (playOnAwake), 1 played, 2 stopped
 
         public MainModule main => new MainModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-        public bool isPlaying => playState == 1 || (playState == 0 && playOnAwake);
 
-        public void Play(bool withChildren = true) { foreach (var p in Systems(withChildren)) p.playState = 1; }
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { foreach (var p in Systems(withChildren)) p.playState = 2; }
-        // No particles are simulated, so there are none to clear.
-        public void Clear(bool withChildren = true) { }
-
-        IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
+        // No particles are simulated, so there are none to stop or clear.
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
+        public void Clear(bool withChildren) { }
 
         public struct MainModule
         {
