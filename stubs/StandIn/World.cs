@@ -54,7 +54,7 @@ namespace StandIn
 
         internal static GameObject ClonePrefab(GameObject original, string name)
         {
-            GameObject clone = CloneTree(original, null, false);
+            GameObject clone = CloneTree(original, false);
             clone.name = name;
             return clone;
         }
@@ -154,9 +154,6 @@ namespace StandIn
                     go.destroyed = true;
                     objects.Remove(go);
                     break;
-                case Transform t:
-                    DestroyNow(t.gameObject);
-                    break;
                 case Component c:
                     DestroyComponent(c);
                     c.go.components.Remove(c);
@@ -175,30 +172,21 @@ namespace StandIn
             c.destroyed = true;
         }
 
-        internal static Object Instantiate(Object original, Transform parent, Vector3? position, Quaternion? rotation)
+        internal static GameObject Instantiate(GameObject source, Transform parent, Vector3? position, Quaternion? rotation)
         {
-            if (original is ScriptableObject so)
-            {
-                var copy = (ScriptableObject)Activator.CreateInstance(so.GetType());
-                CopyFields(so, copy, new Dictionary<Object, Object>());
-                copy.name = so.name + "(Clone)";
-                return copy;
-            }
-            GameObject source = original is Component comp ? comp.gameObject : (GameObject)original;
-            var map = new Dictionary<Object, Object>();
-            GameObject clone = CloneTree(source, map, parent == null);
+            GameObject clone = CloneTree(source, parent == null);
             clone.name = source.name + "(Clone)";
             if (parent != null) clone.transform.SetParent(parent, false);
             if (position.HasValue) clone.transform.position = position.Value;
             if (rotation.HasValue) clone.transform.rotation = rotation.Value;
             if (clone.Running) Activate(clone);
-            return original is Component ? map[original] : clone;
+            return clone;
         }
 
         // Builds the copy without messages; the caller decides where it lives.
-        static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map, bool live)
+        static GameObject CloneTree(GameObject source, bool live)
         {
-            map = map ?? new Dictionary<Object, Object>();
+            var map = new Dictionary<Object, Object>();
             GameObject root = CreateCopies(source, null, map, live);
             foreach (var pair in map.ToList())
                 if (pair.Key is Component c && !(c is Transform)) CopyFields(c, pair.Value, map);
