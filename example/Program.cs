@@ -41,4 +41,4 @@ GameObject body = UnityEngine.Object.Instantiate(ContentManager.survivorDefs[0].
 body.GetComponent<CharacterBody>().isPlayerControlled = true;
 StandIn.World.Step(1f);
 CharacterBody spawned = body.GetComponent<CharacterBody>();
-Console.WriteLine($"After 1 s: {spawned.name} at {spawned.transform.position}, health {spawned.healthComponent.health}/{spawned.maxHealth}, model {spawned.modelLocator.modelTransform.name}");
+Console.WriteLine($"After 1 s: {spawned.name} at {spawned.transform.position}, health {spawned.healthComponent.health}/{spawned.maxHealth}, model {spawned.modelLocator.modelTransform.name}, jump power {spawned.jumpPower}, facing {spawned.modelLocator.modelBaseTransform.forward}");

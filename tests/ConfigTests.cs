@@ -59,6 +59,24 @@ namespace DorriZo.Tests
             finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
         }
 
+        // The body's default aim is its forward, +z; the offset turns the model from it, a negative one to the left.
+        [Fact]
+        public void EditedFacingOffsetAndJumpPowerAreWhatTheNextStartUses()
+        {
+            Host.Start();
+            float jump = Host.Survivor.bodyPrefab.GetComponent<RoR2.CharacterBody>().baseJumpPower * 2f;
+            string folder = Path.Combine(Path.GetTempPath(), "cfg-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, DorriZoPlugin.MODUID + ".cfg"),
+                    "[General]\nAimFacingYawOffset = -30\n\n[Tuning]\nBaseJumpPower = 2\n");
+                string output = RunExample(folder);
+                Assert.Contains($"jump power {jump.ToString(CultureInfo.InvariantCulture)}, facing (-0.50, 0.00, 0.87)", output);
+            }
+            finally { Directory.Delete(folder, true); }
+        }
+
         static ConfigEntry<bool>[] DebugEntries => typeof(ObrenoConfig).GetFields(BindingFlags.Public | BindingFlags.Static)
             .Where(f => f.Name.StartsWith("Debug") && f.FieldType == typeof(ConfigEntry<bool>))
             .Select(f => (ConfigEntry<bool>)f.GetValue(null)).ToArray();

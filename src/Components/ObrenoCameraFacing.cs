@@ -66,6 +66,7 @@ namespace DorriZo.Components
                 if (aim.sqrMagnitude > 0.0001f)
                 {
                     aim.Normalize();
+                    aim = Quaternion.AngleAxis(ObrenoConfig.AimFacingYawOffset.Value, Vector3.up) * aim;
                     direction.moveVector = aim;
                     if (locator && locator.modelBaseTransform)
                         locator.modelBaseTransform.rotation = Quaternion.LookRotation(aim, Vector3.up);

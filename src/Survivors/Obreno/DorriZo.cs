@@ -54,6 +54,8 @@ namespace DorriZo.Survivors.Obreno
 
         public static float BaseCrit => Tuning.BaseCrit.Value;
 
+        public static float BaseJumpPower => Tuning.BaseJumpPower.Value;
+
         public GameObject bodyPrefab;
 
         public GameObject displayPrefab;
@@ -185,6 +187,8 @@ namespace DorriZo.Survivors.Obreno
             prefabCharacterBody.baseArmor = BaseArmor;
             prefabCharacterBody.baseJumpCount = BaseJumpCount;
             prefabCharacterBody.baseCrit = BaseCrit;
+            // A multiplier on the jump power the cloned body brings.
+            prefabCharacterBody.baseJumpPower *= BaseJumpPower;
             // Per-level stat growth is derived from the base values set just above.
             prefabCharacterBody.autoCalculateLevelStats = true;
 
