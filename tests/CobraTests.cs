@@ -103,6 +103,9 @@ namespace DorriZo.Tests
             Assert.Equal(Tuning.SnakeTossStunBase.Value, Stun(enemy), 3);
             Assert.Equal(obreno.damage * Projectiles.SnakeTossDamageCoefficient, Lost(enemy) - before, 2);
             Assert.Equal(1, Buffs.GetStunFatigue(enemy));
+            // The snake's ghost keeps the wyrm's first 8 segments.
+            GameObject ghost = Projectiles.SnakeTossProjectilePrefab.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab;
+            Assert.Equal(8, ghost.GetComponent<RoR2.Projectile.ProjectileWormGhostController>().transforms.Length);
         }
 
         [Fact]

@@ -114,7 +114,7 @@ namespace DorriZo.Tests
             List<Hit> ticks = Hits(s.enemy, "ObrenoGourdZone").ToList();
             Assert.NotEmpty(ticks);
             Assert.All(ticks, h => Assert.True(h.crit));
-            Assert.All(ticks, h => Assert.Equal(s.obreno.damage * 0.4f * s.obreno.critMultiplier, h.damage, 3));
+            Assert.All(ticks, h => Assert.Equal(s.obreno.damage * 0.4f, h.damage, 3)); // the host multiplies a crit
             Assert.Empty(Hits(s.enemy, s.obreno.name)); // no poison
             Assert.NotEmpty(Hits(s.edgeEnemy, "ObrenoGourdZone")); // the wider radius reaches it
         }

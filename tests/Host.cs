@@ -52,6 +52,8 @@ namespace DorriZo.Tests
             body.GetComponent<TeamComponent>().teamIndex = TeamIndex.Player;
             CharacterBody characterBody = body.GetComponent<CharacterBody>();
             characterBody.isPlayerControlled = true;
+            // No crit chance unless a test gives one, so each hit deals its plain damage.
+            characterBody.baseCrit = 0f;
             if (talent != null) Choose(characterBody, "Talent", talent);
             if (special != null) Choose(characterBody, "Special", special);
             return characterBody;

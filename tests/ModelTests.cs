@@ -59,6 +59,26 @@ namespace DorriZo.Tests
             Assert.Equal(Animator.StringToHash("Idle"), animator.GetCurrentAnimatorStateInfo(0).shortNameHash);
             Assert.Equal(Animator.StringToHash("Intro"),
                 animator.GetCurrentAnimatorStateInfo(animator.GetLayerIndex("FullBody, Override")).shortNameHash);
+
+            // A bundle without the display: the body's model is cloned at the body's size, into a
+            // prefab that the next stage keeps.
+            var obreno = Survivors.Obreno.DorriZo.instance;
+            GameObject shipped = obreno.displayPrefab;
+            AssetBundle bundle = Asset.loadedBundles["obrenoassetbundle"];
+            float size = model.lossyScale.y;
+            Asset.loadedBundles["obrenoassetbundle"] = null;
+            try
+            {
+                typeof(Survivors.Obreno.DorriZo).GetMethod("CreateDisplay", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(obreno, null);
+                Host.Stage();
+                Assert.True(obreno.displayPrefab);
+                Assert.Equal(size, obreno.displayPrefab.GetComponentInChildren<CharacterModel>().transform.lossyScale.y, 4);
+            }
+            finally
+            {
+                Asset.loadedBundles["obrenoassetbundle"] = bundle;
+                obreno.displayPrefab = shipped;
+            }
         }
 
         [Fact]

@@ -79,12 +79,19 @@ namespace DorriZo.Tests
         {
             Host.Stage();
             CharacterBody obreno = Host.Obreno(Vector3.up, "ObrenoSpiritsChosen");
+            obreno.baseCrit = 100f;
+            obreno.RecalculateStats();
             CharacterBody enemy = Target(0f, 10f);
             CharacterBody ally = Target(10f, 0f, TeamIndex.Player);
             Host.Step(0.1f);
 
             Cast(obreno, enemy.corePosition);
-            Assert.Equal(enemy.maxHealth * (1f - SpiritPact.ChosenEnemyDamageFraction), enemy.healthComponent.health, 3);
+            float burst = enemy.maxHealth * (1f - SpiritPact.ChosenEnemyDamageFraction);
+            Assert.Equal(burst, enemy.healthComponent.health, 3);
+            // The talent's stacks can crit: a crit tick is multiplied once, by the host.
+            SpiritPactDotEffect dot = enemy.GetComponent<SpiritPactDotEffect>();
+            Host.Step(dot.tickInterval);
+            Assert.Equal(burst - obreno.damage * dot.damageCoefficientPerTick * obreno.critMultiplier, enemy.healthComponent.health, 3);
 
             ally.healthComponent.TakeDamage(new DamageInfo { damage = 50f });
             float before = ally.healthComponent.health;

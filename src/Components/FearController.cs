@@ -26,6 +26,9 @@ namespace DorriZo.Components
         public bool hasFearCenter;
 
         private CharacterBody body;
+        // Whether fear (here or in FearSystem.ApplyFear) added a Slow50 stack; at most one of its
+        // own is on the body at a time.
+        internal bool addedSlow;
 
         private void Awake()
         {
@@ -55,7 +58,10 @@ namespace DorriZo.Components
 
             // Vanilla slow handles movement reduction.
             if (body.GetBuffCount(RoR2.RoR2Content.Buffs.Slow50) < 1)
+            {
                 body.AddBuff(RoR2.RoR2Content.Buffs.Slow50);
+                addedSlow = true;
+            }
 
             // Slow50 is topped up each step before the inputs are overridden, so a feared body is
             // slowed even when ForceFlee exits early for players.
@@ -111,8 +117,8 @@ namespace DorriZo.Components
             {
                 if (body.HasBuff(global::DorriZo.Modules.Buffs.Feared))
                     body.RemoveBuff(global::DorriZo.Modules.Buffs.Feared);
-                // Removes every Slow50 stack on the body, whatever applied it.
-                while (body.GetBuffCount(RoR2.RoR2Content.Buffs.Slow50) > 0)
+                // Removes only the Slow50 stack fear added; other sources' slows stay.
+                if (addedSlow && body.GetBuffCount(RoR2.RoR2Content.Buffs.Slow50) > 0)
                     body.RemoveBuff(RoR2.RoR2Content.Buffs.Slow50);
             }
 

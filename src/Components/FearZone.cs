@@ -38,6 +38,7 @@ namespace DorriZo.Components
         private float visualFadeDuration = 0.75f;
         private readonly List<Renderer> fadeRenderers = new List<Renderer>();
         private readonly List<float> fadeBaseAlphas = new List<float>();
+        private readonly List<Material> createdMaterials = new List<Material>();
         /// <summary>
         /// Built once and shared by every zone.
         /// </summary>
@@ -121,6 +122,7 @@ namespace DorriZo.Components
                 cloudRemapShader = Shader.Find("Sprites/Default");
 
             Material material = new Material(cloudRemapShader);
+            createdMaterials.Add(material);
             material.SetTexture("_RemapTex", GetDreadSerpentRemapTexture());
             material.SetTexture("_MainTex", Texture2D.whiteTexture);
             if (material.HasProperty("_TintColor"))
@@ -208,7 +210,9 @@ namespace DorriZo.Components
 
                     // The tinted clones are not added to fadeRenderers, so only the sphere and the
                     // light fade out.
-                    Material[] materials = renderer.materials;
+                    // The shared materials are cloned below; reading .materials would leave a
+                    // further instance of each behind.
+                    Material[] materials = renderer.sharedMaterials;
                     for (int j = 0; j < materials.Length; j++)
                     {
                         Material material = materials[j];
@@ -216,6 +220,7 @@ namespace DorriZo.Components
                             continue;
 
                         Material clone = new Material(material);
+                        createdMaterials.Add(clone);
                         Color color = new Color(0.35f, 0.08f, 0.6f, 1f);
                         if (clone.HasProperty("_TintColor"))
                             clone.SetColor("_TintColor", color);
@@ -336,6 +341,13 @@ namespace DorriZo.Components
             // Subtracting keeps the cadence; at most one tick runs per fixed step.
             tickTimer -= TickInterval;
             Tick();
+        }
+
+        // The zone's material copies are its own; they go with it.
+        private void OnDestroy()
+        {
+            for (int i = 0; i < createdMaterials.Count; i++)
+                if (createdMaterials[i] != null) Destroy(createdMaterials[i]);
         }
 
         private void Tick()

@@ -232,7 +232,9 @@ namespace DorriZo.Components
                 var renderer = ps[i].GetComponent<ParticleSystemRenderer>();
                 if (renderer != null)
                 {
-                    var mats = renderer.materials;
+                    // The shared materials are copied below; reading .materials would leave
+                    // a further instance of each behind.
+                    var mats = renderer.sharedMaterials;
                     for (int m = 0; m < mats.Length; m++)
                     {
                         if (mats[m] == null) continue;
@@ -330,6 +332,13 @@ namespace DorriZo.Components
             Tick();
         }
 
+        // The zone's material copies are its own; they go with it.
+        private void OnDestroy()
+        {
+            for (int i = 0; i < fadeMaterials.Count; i++)
+                if (fadeMaterials[i] != null) Destroy(fadeMaterials[i]);
+        }
+
         private void Tick()
         {
             // Bodies with several hurtbox colliders are counted once per tick through the HashSet.
@@ -360,12 +369,12 @@ namespace DorriZo.Components
                 {
                     // Crits are rolled only when ripened and only with a live owner body.
                     bool tickCrit = ripened && ownerBody != null && ownerBody.RollCrit();
-                    float mult = (tickCrit && ownerBody != null) ? ownerBody.critMultiplier : 1f;
                     // With owner damage 12, the unripened tick deals 12 × 0.2 = 2.4, and the
-                    // ripened tick deals 4.8, multiplied by critMultiplier on a crit.
+                    // ripened tick deals 4.8, which the host's damage handling multiplies by
+                    // critMultiplier on a crit.
                     DamageInfo info = new DamageInfo
                     {
-                        damage = (ownerBody ? ownerBody.damage : 12f) * tickDamageCoefficient * mult,
+                        damage = (ownerBody ? ownerBody.damage : 12f) * tickDamageCoefficient,
                         attacker = owner,
                         inflictor = gameObject,
                         position = body.corePosition,

@@ -49,10 +49,9 @@ namespace DorriZo.Components
 
         private void LateUpdate()
         {
-            if (!animator)
-            {
-                ResolveAnimator();
-            }
+            // Resolved every frame, so a root fallback bound before the model spawned gives way
+            // to the model's animator.
+            ResolveAnimator();
             // A disabled animator is left untouched.
             if (!animator || !animator.enabled) return;
 

@@ -266,6 +266,8 @@ namespace DorriZo.Components
                 // The land sound needs a peak fall speed above 2 m/s, so small drops stay silent.
                 if (peakFallSpeed > 2f)
                     Sounds.PlayAt(Sounds.Land, transform.position);
+                // Reset on landing, so a later walk off a small ledge starts from zero.
+                peakFallSpeed = 0f;
             }
 
             // Must run last so the next frame compares against this frame's state.

@@ -172,6 +172,13 @@ namespace DorriZo.Components
                 Destroy(gameObject);
         }
 
+        // The beam's own material copy goes with it.
+        void OnDestroy()
+        {
+            if (material != null)
+                Destroy(material);
+        }
+
         private void ApplyAlpha(float alpha)
         {
             Color color = tint;

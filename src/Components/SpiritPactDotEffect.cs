@@ -25,7 +25,6 @@ namespace DorriZo.Components
 		float age;
 		float tickTimer;
 		bool crit;
-		float critMultiplier = 1f;
 		CharacterBody victimBody;
 
 		public static void Apply(CharacterBody victim, CharacterBody attacker, float duration)
@@ -50,7 +49,6 @@ namespace DorriZo.Components
 			dot.age = 0f;
 			// Crit is rolled once per stack, and every tick of that stack shares the result.
 			dot.crit = attacker != null && Modules.TalentSystem.IsSelected(attacker, Modules.ObrenoTalent.SpiritsChosen) && attacker.RollCrit();
-			dot.critMultiplier = dot.crit && attacker != null ? attacker.critMultiplier : 1f;
 			// The first stack gets index 0; each later stack ticks with a higher proc coefficient.
 			dot.stackIndex = existing;
 
@@ -111,11 +109,12 @@ namespace DorriZo.Components
 			{
 				attacker = attackerObject,
 				inflictor = attackerObject,
-				damage = baseDamage * damageCoefficientPerTick * critMultiplier,
+				// Not multiplied for a crit here: the crit flag has the host's damage handling do it.
+				damage = baseDamage * damageCoefficientPerTick,
 				position = victimBody.corePosition,
 				procCoefficient = procCoefficient,
 				damageType = DamageType.DoT,
-				damageColorIndex = crit ? DamageColorIndex.Default : DamageColorIndex.CritHeal,
+				damageColorIndex = DamageColorIndex.Default,
 				crit = crit
 			};
 

@@ -118,9 +118,11 @@ namespace DorriZo.Modules
             bool wasFeared = target.HasBuff(Buffs.Feared);
             target.AddTimedBuff(Buffs.Feared, duration);
             // Added only when absent, so repeated fears never stack the slow.
+            bool addedSlow = false;
             if (target.GetBuffCount(RoR2Content.Buffs.Slow50) < 1)
             {
                 target.AddBuff(RoR2Content.Buffs.Slow50);
+                addedSlow = true;
             }
             FearController controller = target.GetComponent<FearController>();
             if (controller == null)
@@ -129,6 +131,8 @@ namespace DorriZo.Modules
             }
             // Every cast overwrites the center, so the latest fear decides the flee direction.
             controller.SetFear(center, source);
+            // The controller removes only a slow that fear added.
+            controller.addedSlow |= addedSlow;
 
             // Drop the current target of every AI driving this body right away.
             if (!target.isPlayerControlled && target.master != null)

@@ -501,7 +501,10 @@ namespace DorriZo.Modules
             if (prefab == null) return;
             try
             {
-                var worm = prefab.GetComponent<ProjectileWormGhostController>();
+                // The worm controller lives on the ghost prefab, beside the ChildLocator.
+                var projectileController = prefab.GetComponent<ProjectileController>();
+                var ghostPrefab = projectileController != null ? projectileController.ghostPrefab : null;
+                var worm = ghostPrefab != null ? ghostPrefab.GetComponent<ProjectileWormGhostController>() : null;
                 if (worm == null) return;
 
                 var transformsField = typeof(ProjectileWormGhostController).GetField("transforms",
@@ -533,8 +536,6 @@ namespace DorriZo.Modules
                 transformsField.SetValue(worm, trimmed);
 
                 // Collapse ChildLocator transforms of removed segments onto the root.
-                var projectileController = prefab.GetComponent<ProjectileController>();
-                var ghostPrefab = projectileController != null ? projectileController.ghostPrefab : null;
                 var childLocator = ghostPrefab != null ? ghostPrefab.GetComponent<ChildLocator>() : null;
                 if (childLocator == null) return;
 

@@ -121,6 +121,7 @@ namespace DorriZo.Modules {
             // Shares the final damage value after the multipliers and ward redirect above.
             if (R2Networking.NetworkServer.active) {
                 if (!isSharingBrandDamage &&
+                    !damageInfo.rejected &&
                     serpentStacks > 0 &&
                     self.body != null &&
                     damageInfo.damage > 0f) {

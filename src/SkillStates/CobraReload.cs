@@ -66,11 +66,10 @@ namespace DorriZo.SkillStates
             // as completed.
             if (primary != null && primary.stock >= primary.maxStock)
             {
-                // This is set before the server check, so OnExit keeps the cooldown even on a
-                // client authority that throws nothing itself. The released flag stops a second
-                // toss.
+                // The authority throws (a client's projectile goes to the server through the
+                // ProjectileManager); the released flag stops a second toss.
                 completed = true;
-                if (NetworkServer.active && !released)
+                if (!released)
                 {
                     released = true;
                     FireSnakeToss();
@@ -95,7 +94,7 @@ namespace DorriZo.SkillStates
             }
             Ray aim = base.characterBody.inputBank.GetAimRay();
             Vector3 origin = Muzzle.GetSnakeTossOrigin(base.characterBody, aim.origin);
-            // Wekono's Wrath (Ephedra mastery, server-only query): a faster throw that
+            // Wekono's Wrath (Ephedra mastery): a faster throw that
             // carries the higher damage coefficient.
             bool wrath = TalentSystem.IsSelected(base.characterBody, ObrenoTalent.WekonosWrath);
             // With Wrath, speed is SnakeTossSpeed × 1.75, and damage is body damage × 2.95 instead
@@ -128,8 +127,7 @@ namespace DorriZo.SkillStates
             ProjectileManager.instance.FireProjectile(info);
             Sounds.Play(Sounds.WeaponRetrieve, base.gameObject);
             ActivationLog.Projectile("ObrenoSnakeTossProjectile", origin, dir,
-                base.characterBody.damage * Projectiles.SnakeTossDamageCoefficient,
-                Projectiles.SnakeTossSpeed, base.characterBody);
+                base.characterBody.damage * dmgCoeff, speed, base.characterBody);
             ActivationLog.OnExit("Reload", "SnakeTossRelease", base.characterBody);
         }
 

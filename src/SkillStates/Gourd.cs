@@ -42,7 +42,9 @@ namespace DorriZo.SkillStates
                 return;
             }
             thrown = true;
-            if (NetworkServer.active)
+            // The authority spawns; a client's projectile goes to the server through the
+            // ProjectileManager.
+            if (base.isAuthority)
             {
                 GameObject prefab = Projectiles.GourdProjectilePrefab;
                 if (prefab && base.characterBody != null)
@@ -70,8 +72,7 @@ namespace DorriZo.SkillStates
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            // Only the authority throws here, and only a server instance actually spawns. A server
-            // copy that has not thrown by exit releases the gourd in OnExit.
+            // Only the authority throws, here or, if it has not thrown by exit, in OnExit.
             if (!thrown && base.isAuthority && base.fixedAge >= ThrowDelay)
             {
                 Throw();
@@ -86,7 +87,7 @@ namespace DorriZo.SkillStates
         {
             // Leaving early (exit anim cancel, interruption) must not eat the cooldown
             // with no gourd — throw as we unwind unless the release already fired.
-            if (!thrown && NetworkServer.active
+            if (!thrown && base.isAuthority
                 && base.characterBody != null
                 && base.characterBody.healthComponent != null
                 && base.characterBody.healthComponent.alive)

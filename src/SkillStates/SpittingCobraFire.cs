@@ -83,7 +83,6 @@ namespace DorriZo.SkillStates
                           + " stock=" + stock.ToString()
                           + " ammoEmpty=" + ammoEmpty.ToString());
 
-                // ammoEmpty is only ever set inside the server branch of Fire.
                 if (ammoEmpty)
                 {
                     // Hand off to reload.
@@ -144,12 +143,13 @@ namespace DorriZo.SkillStates
                 {
                     reloadController.NotifyShotFired();
                 }
+            }
 
-                // Stock is read after the shot, so 0 or less means this was the last round.
-                if (skillLocator && skillLocator.primary && skillLocator.primary.stock <= 0)
-                {
-                    ammoEmpty = true;
-                }
+            // Stock is read after the shot, so 0 or less means this was the last round. Set on
+            // every copy, since the authority's FixedUpdate hands off to the reload.
+            if (skillLocator && skillLocator.primary && skillLocator.primary.stock <= 0)
+            {
+                ammoEmpty = true;
             }
         }
 

@@ -329,10 +329,12 @@ namespace RoR2
         void TakeDamageBody(DamageInfo damageInfo)
         {
             if (!alive || damageInfo == null) return;
-            // The hit's damage is final (crit already in it); only armor changes it here.
+            // A crit hit is multiplied here by its attacker's critMultiplier, then armor lowers it.
+            CharacterBody attacker = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
+            float crit = damageInfo.crit ? (attacker ? attacker.critMultiplier : 2f) : 1f;
             float armor = body ? body.armor : 0f;
             float factor = armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
-            float dealt = Mathf.Max(0f, damageInfo.damage * factor);
+            float dealt = Mathf.Max(0f, damageInfo.damage * crit * factor);
             health = Mathf.Max(0f, health - dealt);
             if (alive) return;
             GlobalEventManager.RaiseCharacterDeath(new DamageReport(damageInfo, this));

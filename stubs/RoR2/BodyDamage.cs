@@ -14,7 +14,7 @@ namespace RoR2
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo { damageType = type };
     }
 
-    public enum DamageColorIndex { Default, Poison, Fragile, CritHeal }
+    public enum DamageColorIndex { Default, Poison, Fragile }
 
     public struct ProcChainMask { }
 
@@ -28,6 +28,8 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public DamageColorIndex damageColorIndex;
         public bool crit;
+        // The game sets it when its damage handling blocks the hit; this stand-in blocks none.
+        public bool rejected;
     }
 
     public class DamageReport

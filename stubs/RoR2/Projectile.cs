@@ -284,7 +284,7 @@ namespace RoR2.Projectile
         }
     }
 
-    // Holds the worm's segment list (names of its ghost's ChildLocator entries).
+    // On the worm's ghost: its segment list (names of the ChildLocator entries beside it).
     public class ProjectileWormGhostController : MonoBehaviour
     {
         [Serializable]

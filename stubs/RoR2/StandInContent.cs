@@ -188,14 +188,14 @@ namespace RoR2
         {
             GameObject root = Projectile("WyrmProjectile", 0.5f, 40f, false, "RoR2/DLC3/Items/WyrmOnHit/WyrmProjectileGhost.prefab");
             root.AddComponent<ProjectileSingleTargetImpact>();
-            root.AddComponent<ProjectileWormGhostController>().transforms =
-                Array.ConvertAll(WyrmSegments, n => new ProjectileWormGhostController.Segment { childName = n });
             return root;
         }
 
         static Object WyrmGhost()
         {
             GameObject root = Ghost("WyrmProjectileGhost");
+            root.AddComponent<ProjectileWormGhostController>().transforms =
+                Array.ConvertAll(WyrmSegments, n => new ProjectileWormGhostController.Segment { childName = n });
             var locator = root.AddComponent<ChildLocator>();
             for (int i = 0; i < WyrmSegments.Length; i++)
                 locator.AddChild(WyrmSegments[i], Child(root, WyrmSegments[i], new Vector3(0f, 0f, -0.5f * i)).transform);

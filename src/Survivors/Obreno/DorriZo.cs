@@ -28,7 +28,7 @@ namespace DorriZo.Survivors.Obreno
 
         /// <summary>
         /// The runtime scale ends up as 0.02 * 1.25 = 0.025 per axis on the body and 0.02 * 0.85 =
-        /// 0.017 on the display root.
+        /// 0.017 on the bundle display's root.
         /// </summary>
         public const float RuntimeModelScale = 0.02f;
 
@@ -1117,12 +1117,19 @@ namespace DorriZo.Survivors.Obreno
 
             if (prefabCharacterModel)
             {
-                displayPrefab = new GameObject(DisplayName);
+                // The root is made a prefab like the other branches' clones; a plain new object
+                // would go at the next scene load.
+                GameObject root = new GameObject(DisplayName);
+                displayPrefab = PrefabAPI.InstantiateClone(root, DisplayName, false);
+                UnityEngine.Object.Destroy(root);
                 // If SetupModel fell back, prefabCharacterModel belongs to Commando, so this
                 // branch shows Commando's model.
                 GameObject m = PrefabAPI.InstantiateClone(prefabCharacterModel.gameObject, "ObrenoDisplayModel", false);
                 m.transform.SetParent(displayPrefab.transform, false);
                 SetupDisplayPrefab(displayPrefab);
+                // The clone already has the body's size; the display scale is only for the
+                // imported bundle display.
+                displayPrefab.transform.localScale = Vector3.one;
                 return;
             }
 
@@ -1133,6 +1140,9 @@ namespace DorriZo.Survivors.Obreno
             }
             displayPrefab = PrefabAPI.InstantiateClone(commandoDisplay, DisplayName, false);
             SetupDisplayPrefab(displayPrefab);
+            // Commando's display keeps its own size; the display scale is only for the imported
+            // bundle display.
+            displayPrefab.transform.localScale = commandoDisplay.transform.localScale;
         }
 
         private void SetupDisplayPrefab(GameObject display)
