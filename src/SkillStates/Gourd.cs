@@ -4,7 +4,6 @@ using DorriZo.Modules;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace DorriZo.SkillStates
 {
