@@ -299,7 +299,7 @@ namespace DorriZo.Components
             float visualFadeStart = duration - visualFadeDuration;
             if (lifetime >= visualFadeStart)
             {
-                float fadeT = Mathf.Clamp01((float)(1 - (lifetime - visualFadeStart) / visualFadeDuration));
+                float fadeT = Mathf.Clamp01(1 - (lifetime - visualFadeStart) / visualFadeDuration);
                 for (int i = 0; i < fadeRenderers.Count; i++)
                 {
                     Renderer renderer = fadeRenderers[i];

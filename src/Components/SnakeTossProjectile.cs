@@ -94,7 +94,7 @@ namespace DorriZo.Components
 				for (int i = 0; i < bones.Length; i++)
 				{
 					// A bone destroyed mid-retract is skipped and the rest keep moving.
-					if (!(bones[i] == null))
+					if (bones[i] != null)
 					{
 						bones[i].position = Vector3.Lerp(boneStartPositions[i], headPosition, smooth);
 					}

@@ -1,5 +1,4 @@
 using BepInEx.Configuration;
-using BepInEx.Bootstrap;
 using UnityEngine;
 
 namespace DorriZo.Modules
@@ -45,7 +44,6 @@ namespace DorriZo.Modules
             // Section and name form the key in the .cfg file. Renaming either one makes a new
             // entry at its default and leaves the user's saved value unread.
             var configEntry = MyConfig.Bind(section, name, defaultValue, description);
-            bool hasOptions = Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions");
 
             return configEntry;
         }

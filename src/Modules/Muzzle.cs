@@ -10,7 +10,7 @@ namespace DorriZo.Modules
         /// </summary>
         internal static Vector3 GetGourdOrigin(CharacterBody body, Vector3 fallback)
         {
-            if ((bool)body && (bool)body.modelLocator && (bool)body.modelLocator.modelTransform)
+            if (body && body.modelLocator && body.modelLocator.modelTransform)
             {
                 // Includes inactive children, so bones on hidden objects still count.
                 Transform[] transforms = body.modelLocator.modelTransform.GetComponentsInChildren<Transform>(true);
@@ -38,7 +38,7 @@ namespace DorriZo.Modules
 
         internal static Vector3 GetSnakeTossOrigin(CharacterBody body, Vector3 fallback)
         {
-            if ((bool)body)
+            if (body)
             {
                 // A zero corePosition is treated as unset. Otherwise the result is raised 0.5
                 // units, e.g. core (0,1,0) gives (0,1.5,0).
@@ -47,7 +47,7 @@ namespace DorriZo.Modules
                     return body.corePosition + Vector3.up * 0.5f;
                 }
 
-                if ((bool)body.aimOriginTransform)
+                if (body.aimOriginTransform)
                 {
                     return body.aimOriginTransform.position;
                 }
@@ -58,7 +58,7 @@ namespace DorriZo.Modules
 
         internal static Vector3 GetOrigin(CharacterBody body, Vector3 fallback)
         {
-            if ((bool)body && (bool)body.modelLocator && (bool)body.modelLocator.modelTransform)
+            if (body && body.modelLocator && body.modelLocator.modelTransform)
             {
                 // Checks the model root first, then any descendant, including inactive ones.
                 ChildLocator childLocator = body.modelLocator.modelTransform.GetComponent<ChildLocator>();
@@ -67,7 +67,7 @@ namespace DorriZo.Modules
                     childLocator = body.modelLocator.modelTransform.GetComponentInChildren<ChildLocator>(true);
                 }
 
-                if ((bool)childLocator)
+                if (childLocator)
                 {
                     // "Muzzle" is preferred, with "fangs_bn" as the fallback.
                     Transform transform = childLocator.FindChild("Muzzle");
@@ -76,7 +76,7 @@ namespace DorriZo.Modules
                         transform = childLocator.FindChild("fangs_bn");
                     }
 
-                    if ((bool)transform)
+                    if (transform)
                     {
                         return transform.position;
                     }
@@ -84,7 +84,7 @@ namespace DorriZo.Modules
             }
 
             // Used when there is no model, no locator, or neither child is found.
-            if ((bool)body && (bool)body.aimOriginTransform)
+            if (body && body.aimOriginTransform)
             {
                 return body.aimOriginTransform.position;
             }

@@ -229,12 +229,6 @@ namespace DorriZo.Modules
             simple.updateAfterFiring = false;
             simple.enableVelocityOverLifetime = false;
 
-            var rb = prefab.GetComponent<Rigidbody>();
-            if (rb != null)
-            {
-                rb.useGravity = true;
-            }
-
             // Force gravity and collisions on.
             var rigidbody = prefab.GetComponent<Rigidbody>();
             if (rigidbody)

@@ -79,13 +79,13 @@ namespace DorriZo.Modules
             // example, 7 stacks spread 3 and 1 stack spreads 1. Every enemy within 15 m gets the
             // full amount, not a share.
             int spread = Mathf.Max(1, victimBrand / 2);
-            int teamIndex = report.attackerBody.teamComponent ? (int)report.attackerBody.teamComponent.teamIndex : (int)TeamIndex.Player;
+            TeamIndex teamIndex = report.attackerBody.teamComponent ? report.attackerBody.teamComponent.teamIndex : TeamIndex.Player;
             System.Collections.ObjectModel.ReadOnlyCollection<CharacterBody> bodies = CharacterBody.readOnlyInstancesList;
             for (int i = 0; i < bodies.Count; i++)
             {
                 CharacterBody body = bodies[i];
                 // The killer's own team and the victim are skipped.
-                if (body == null || body == report.victimBody || !body.healthComponent || !body.healthComponent.alive || body.teamComponent == null || (int)body.teamComponent.teamIndex == teamIndex)
+                if (body == null || body == report.victimBody || !body.healthComponent || !body.healthComponent.alive || body.teamComponent == null || body.teamComponent.teamIndex == teamIndex)
                     continue;
 
                 if ((body.corePosition - report.victimBody.corePosition).sqrMagnitude > (SpreadRadius * SpreadRadius))
