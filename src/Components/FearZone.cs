@@ -242,13 +242,13 @@ namespace DorriZo.Components
                 // Add purple point light
                 GameObject lightGo = new GameObject("DreadSerpentAoeLight");
                 lightGo.transform.SetParent(indicator.transform, false);
-                Light tLight = lightGo.AddComponent<Light>();
-                tLight.type = LightType.Point;
-                tLight.color = new Color(0.7f, 0.25f, 1f, 1f);
-                tLight.intensity = 7f;
-                tLight.range = radius * 3f;
-                visualLight = tLight;
-                visualLightIntensity = tLight.intensity;
+                Light pointLight = lightGo.AddComponent<Light>();
+                pointLight.type = LightType.Point;
+                pointLight.color = new Color(0.7f, 0.25f, 1f, 1f);
+                pointLight.intensity = 7f;
+                pointLight.range = radius * 3f;
+                visualLight = pointLight;
+                visualLightIntensity = pointLight.intensity;
 
                 // Radius 12 gives a target scale of 36; the result never goes below 1.
                 float scale = Mathf.Max(1f, radius * 3f);

@@ -14,7 +14,7 @@ namespace DorriZo.Modules
     /// </summary>
     internal class Content
     {
-        internal static void AddCharacterBodyPrefab(GameObject bprefab) { ContentPacks.bodyPrefabs.Add(bprefab); }
+        internal static void AddCharacterBodyPrefab(GameObject bodyPrefab) { ContentPacks.bodyPrefabs.Add(bodyPrefab); }
 
         internal static void AddMasterPrefab(GameObject prefab) { ContentPacks.masterPrefabs.Add(prefab); }
 

@@ -50,13 +50,13 @@ namespace DorriZo.Modules
                 slither.cooldownScale = FloorCooldownScale;
             }
 
-            GenericSkill conjure = self.skillLocator.special;
-            if (conjure != null && TalentSystem.IsSelected(self, ObrenoTalent.WekonosHarvest)
-                && conjure.cooldownScale > 0.80f)
+            GenericSkill special = self.skillLocator.special;
+            if (special != null && TalentSystem.IsSelected(self, ObrenoTalent.WekonosHarvest)
+                && special.cooldownScale > 0.80f)
             {
                 // With the talent selected the special's scale is at most 0.80. A scale of 1.0
                 // becomes 0.80, while 0.6 is left unchanged.
-                conjure.cooldownScale = 0.80f;
+                special.cooldownScale = 0.80f;
             }
         }
     }

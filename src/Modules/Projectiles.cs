@@ -128,13 +128,13 @@ namespace DorriZo.Modules
                 }
 
                 // Destroyed on world impact, not when its target is no longer alive.
-                var ssti = SnakeTossProjectilePrefab.GetComponent<ProjectileSingleTargetImpact>();
-                if (ssti != null)
+                var singleTargetImpact = SnakeTossProjectilePrefab.GetComponent<ProjectileSingleTargetImpact>();
+                if (singleTargetImpact != null)
                 {
                     // The snake stays alive after its target dies and ends when it hits world
                     // geometry.
-                    ssti.destroyWhenNotAlive = false;
-                    ssti.destroyOnWorld = true;
+                    singleTargetImpact.destroyWhenNotAlive = false;
+                    singleTargetImpact.destroyOnWorld = true;
                 }
             }
 
@@ -189,8 +189,8 @@ namespace DorriZo.Modules
             {
                 // The source prefab's explosion stays as-is; only the single-target
                 // impact is removed.
-                var ti = prefab.GetComponent<ProjectileSingleTargetImpact>();
-                if (ti) UnityEngine.Object.DestroyImmediate(ti);
+                var singleTargetImpact = prefab.GetComponent<ProjectileSingleTargetImpact>();
+                if (singleTargetImpact) UnityEngine.Object.DestroyImmediate(singleTargetImpact);
             }
             else if (splashRadius > 0f)
             {
@@ -511,14 +511,14 @@ namespace DorriZo.Modules
                 if (array == null || array.Length <= keepSegments) return;
 
                 var structType = transformsField.FieldType.GetElementType();
-                var chName = structType.GetField("childName");
+                var childNameField = structType.GetField("childName");
 
                 // Keep only the first N segments — shorter serpent.
                 var keepNames = new HashSet<string>();
                 for (int i = 0; i < keepSegments; i++)
                 {
                     var item = array.GetValue(i);
-                    var name = chName != null ? chName.GetValue(item) as string : null;
+                    var name = childNameField != null ? childNameField.GetValue(item) as string : null;
                     if (!string.IsNullOrEmpty(name))
                         keepNames.Add(name);
                 }
@@ -620,14 +620,14 @@ namespace DorriZo.Modules
             StripVisuals(ghostClone);
 
             // The grenade ghost's renderers are replaced by a small green sphere.
-            var sprite = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            sprite.name = name + "Ghost_Visual";
-            sprite.transform.SetParent(ghostClone.transform, false);
-            sprite.transform.localScale = Vector3.one * 0.25f;
-            var col = sprite.GetComponent<Collider>();
+            var sphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            sphere.name = name + "Ghost_Visual";
+            sphere.transform.SetParent(ghostClone.transform, false);
+            sphere.transform.localScale = Vector3.one * 0.25f;
+            var col = sphere.GetComponent<Collider>();
             // The primitive's collider is removed so the ghost's visual adds no collision.
             if (col != null) UnityEngine.Object.DestroyImmediate(col);
-            var rend = sprite.GetComponent<Renderer>();
+            var rend = sphere.GetComponent<Renderer>();
             if (rend != null)
             {
                 var mat = new Material(Shader.Find("Standard"));
@@ -781,13 +781,13 @@ namespace DorriZo.Modules
             var tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
             tex.wrapMode = TextureWrapMode.Clamp;
 
-            var greeen = new Color(0.05f, 0.18f, 0.06f, 1f);
-            var pink = new Color(0.32f, 0.07f, 0.38f, 1f);
+            var green = new Color(0.05f, 0.18f, 0.06f, 1f);
+            var purple = new Color(0.32f, 0.07f, 0.38f, 1f);
 
             var pixels = new Color[size * size];
             for (int i = 0; i < pixels.Length; i++)
             {
-                pixels[i] = greeen;
+                pixels[i] = green;
             }
 
             var rng = new System.Random(20261205);
@@ -809,7 +809,7 @@ namespace DorriZo.Modules
                         if (x < 0) x += size;
                         int y = (cy + dy) % size;
                         if (y < 0) y += size;
-                        pixels[y * size + x] = pink;
+                        pixels[y * size + x] = purple;
                     }
                 }
             }

@@ -99,10 +99,10 @@ namespace DorriZo.Modules {
             if (R2Networking.NetworkServer.active && damageInfo.damage > 0f && self.body && damageInfo.inflictor) {
                 if (damageInfo.inflictor.GetComponent<CobraProjectile>()) {
                     // WekonosCurse makes each cobra hit add 2 stacks instead of 1.
-                    int brandiii = TalentSystem.IsSelected(damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null, ObrenoTalent.WekonosCurse) ? 2 : 1;
-                    Buffs.AddSerpentBrand(self.body, brandiii);
+                    int brandToAdd = TalentSystem.IsSelected(damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null, ObrenoTalent.WekonosCurse) ? 2 : 1;
+                    Buffs.AddSerpentBrand(self.body, brandToAdd);
                     if (ObrenoConfig.IsDebugTagEnabled("SerpentBrand")) {
-                        Log.Debug("SerpentBrand", "+" + brandiii + " SerpentBrand on " + self.body.name + " (now " + Buffs.GetSerpentBrand(self.body) + ")");
+                        Log.Debug("SerpentBrand", "+" + brandToAdd + " SerpentBrand on " + self.body.name + " (now " + Buffs.GetSerpentBrand(self.body) + ")");
                     }
                 }
 

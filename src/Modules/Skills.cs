@@ -14,9 +14,9 @@ namespace DorriZo.Modules
         internal static void ClearGenericSkills(GameObject targetPrefab)
         {
             // DestroyImmediate, so the new slots added right after are the only ones found.
-            foreach (GenericSkill obj in targetPrefab.GetComponentsInChildren<GenericSkill>())
+            foreach (GenericSkill skill in targetPrefab.GetComponentsInChildren<GenericSkill>())
             {
-                Object.DestroyImmediate(obj);
+                Object.DestroyImmediate(skill);
             }
         }
 

@@ -13,7 +13,7 @@ namespace DorriZo.Modules
     /// </summary>
     internal static class WekonosCurseSystem
     {
-        public const float DamageRadius = 25f;
+        public const float ArmorRadius = 25f;
         public const float ArmorPerStack = 0.25f;
         public const float ArmorCap = 25f;
         public const float SpreadRadius = 15f;
@@ -51,7 +51,7 @@ namespace DorriZo.Modules
                     continue;
 
                 // The squared distances are compared against 25² = 625 to avoid a square root.
-                if ((body.corePosition - sender.corePosition).sqrMagnitude > (DamageRadius * DamageRadius))
+                if ((body.corePosition - sender.corePosition).sqrMagnitude > (ArmorRadius * ArmorRadius))
                     continue;
 
                 nearbyBrand += Buffs.GetSerpentBrand(body);

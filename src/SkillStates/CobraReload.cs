@@ -110,8 +110,8 @@ namespace DorriZo.SkillStates
             }
             // The snake is aimed from the offset muzzle toward the target point, not along the raw
             // aim direction, so it converges on the crosshair.
-            Vector3 flat = target - origin;
-            Vector3 dir = flat.normalized;
+            Vector3 toTarget = target - origin;
+            Vector3 dir = toTarget.normalized;
             FireProjectileInfo info = new FireProjectileInfo
             {
                 projectilePrefab = toss,

@@ -408,29 +408,29 @@ namespace DorriZo.Survivors.Obreno
             Physics.SyncTransforms();
 
             // Hitbox from mesh bounds.
-            SkinnedMeshRenderer[] smrs = model.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+            SkinnedMeshRenderer[] skinnedRenderers = model.GetComponentsInChildren<SkinnedMeshRenderer>(true);
             Bounds combined = new Bounds();
             bool haveBounds = false;
-            for (int i = 0; i < smrs.Length; i++)
+            for (int i = 0; i < skinnedRenderers.Length; i++)
             {
                 // Only renderers whose names contain "pc_obreno" or "head" widen the hitbox. The
                 // first match seeds the bounds and later ones encapsulate into it. With no match,
                 // the first skinned renderer alone is used.
-                if (smrs[i].name.ToLowerInvariant().Contains("pc_obreno") || smrs[i].name.ToLowerInvariant().Contains("head"))
+                if (skinnedRenderers[i].name.ToLowerInvariant().Contains("pc_obreno") || skinnedRenderers[i].name.ToLowerInvariant().Contains("head"))
                 {
                     if (!haveBounds)
                     {
-                        combined = smrs[i].bounds;
+                        combined = skinnedRenderers[i].bounds;
                         haveBounds = true;
                     }
                     else
                     {
-                        combined.Encapsulate(smrs[i].bounds);
+                        combined.Encapsulate(skinnedRenderers[i].bounds);
                     }
                 }
             }
-            if (!haveBounds && smrs.Length > 0)
-                combined = smrs[0].bounds;
+            if (!haveBounds && skinnedRenderers.Length > 0)
+                combined = skinnedRenderers[0].bounds;
 
             // Single capsule hurtbox covering the whole visible character.
             GameObject hurtboxObj = new GameObject("MainHurtbox");
@@ -534,18 +534,18 @@ namespace DorriZo.Survivors.Obreno
             locator.AddChild("Muzzle", muzzle ?? model.transform);
 
             // Point CharacterModel at this locator.
-            FieldInfo clf = typeof(CharacterModel).GetField("childLocator", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
+            FieldInfo childLocatorField = typeof(CharacterModel).GetField("childLocator", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
             // The childLocator member is not public. The code tries a field first, then a writable
             // property. If neither exists, it only logs and the model keeps whatever locator it
             // had.
-            if (clf != null)
+            if (childLocatorField != null)
             {
-                clf.SetValue(prefabCharacterModel, locator);
+                childLocatorField.SetValue(prefabCharacterModel, locator);
             }
             else
             {
-                var clp = typeof(CharacterModel).GetProperty("childLocator", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
-                if (clp != null && clp.CanWrite) clp.SetValue(prefabCharacterModel, locator);
+                var childLocatorProperty = typeof(CharacterModel).GetProperty("childLocator", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
+                if (childLocatorProperty != null && childLocatorProperty.CanWrite) childLocatorProperty.SetValue(prefabCharacterModel, locator);
                 else Log.Warning("Could not set CharacterModel.childLocator.");
             }
 
@@ -618,9 +618,9 @@ namespace DorriZo.Survivors.Obreno
         // Returns -1 body, 0 head (head + accessories), 1 weapon/snake, by name.
         private static int RendererRole(string name)
         {
-            string l = name.ToLowerInvariant();
-            if (l.Contains("wep") || l.Contains("snake") || l.Contains("maldune")) return 1;
-            if (l.Contains("head") || l.Contains("acc")) return 0;
+            string lowerName = name.ToLowerInvariant();
+            if (lowerName.Contains("wep") || lowerName.Contains("snake") || lowerName.Contains("maldune")) return 1;
+            if (lowerName.Contains("head") || lowerName.Contains("acc")) return 0;
             return -1;
         }
 
@@ -1124,8 +1124,8 @@ namespace DorriZo.Survivors.Obreno
                 UnityEngine.Object.Destroy(root);
                 // If SetupModel fell back, prefabCharacterModel belongs to Commando, so this
                 // branch shows Commando's model.
-                GameObject m = PrefabAPI.InstantiateClone(prefabCharacterModel.gameObject, "ObrenoDisplayModel", false);
-                m.transform.SetParent(displayPrefab.transform, false);
+                GameObject model = PrefabAPI.InstantiateClone(prefabCharacterModel.gameObject, "ObrenoDisplayModel", false);
+                model.transform.SetParent(displayPrefab.transform, false);
                 SetupDisplayPrefab(displayPrefab);
                 // The clone already has the body's size; the display scale is only for the
                 // imported bundle display.
