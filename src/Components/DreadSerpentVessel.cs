@@ -132,8 +132,8 @@ namespace DorriZo.Components
     public class DreadSerpentVessel : MonoBehaviour
     {
         public GameObject owner;
-        public float radius = 12f;
-        public float duration = 4f;
+        public float radius = FearZone.DefaultRadius;
+        public float duration = FearZone.DefaultDuration;
         private bool detonated;
         private DreadSerpentController controller;
 

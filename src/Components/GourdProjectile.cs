@@ -12,8 +12,8 @@ namespace DorriZo.Components
     /// </summary>
     public class GourdProjectile : MonoBehaviour
     {
-        public float radius = 8f;
-        public float duration = 4.8f;
+        public float radius = GourdZone.DefaultRadius;
+        public float duration = GourdZone.DefaultDuration;
 
         public GameObject owner;
 

@@ -13,8 +13,8 @@ namespace DorriZo.Components
     {
         public GameObject owner;
         public TeamIndex ownerTeam = TeamIndex.Player;
-        public float radius = 8f;
-        public float duration = 4.8f;
+        public float radius = DefaultRadius;
+        public float duration = DefaultDuration;
         public const float DefaultRadius = 8f;
         public const float DefaultDuration = 4.8f;
         public const float TickInterval = 0.2f;
@@ -29,7 +29,7 @@ namespace DorriZo.Components
         private CharacterBody ownerBody;
         private bool ripened;
         private float tickDamageCoefficient = TickDamageCoefficient;
-        private int gourdMaxStacks = 1;
+        private int gourdMaxStacks = RitualMagicController.GourdMaxStacks;
         private readonly List<Material> fadeMaterials = new List<Material>();
         private readonly List<ParticleSystem> fadeParticles = new List<ParticleSystem>();
         private readonly List<Decal> fadeDecals = new List<Decal>();
@@ -92,7 +92,7 @@ namespace DorriZo.Components
             if (rend != null)
             {
                 // These blend, ZWrite and keyword settings put the Standard shader into
-                // alpha-blended transparency. 3000 is the transparent render queue. This material
+                // alpha-blended transparency, in the transparent render queue. This material
                 // is not registered in fadeMaterials, so ApplyVisualAlpha leaves it alone.
                 Material mat = new Material(Shader.Find("Standard"));
                 Color c = new Color(0.35f, 0.9f, 0.35f, 0.12f);
@@ -104,7 +104,7 @@ namespace DorriZo.Components
                 mat.DisableKeyword("_ALPHATEST_ON");
                 mat.EnableKeyword("_ALPHABLEND_ON");
                 mat.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-                mat.renderQueue = 3000;
+                mat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
                 rend.material = mat;
                 rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 rend.receiveShadows = false;
@@ -391,7 +391,7 @@ namespace DorriZo.Components
                     if (!ripened)
                     {
                         // Venom is applied only on the unripened path, one stack per tick.
-                        Buffs.ApplyVenom(body, ownerBody, 1, 4f);
+                        Buffs.ApplyVenom(body, ownerBody, 1, Buffs.VenomDuration);
                     }
                 }
             }

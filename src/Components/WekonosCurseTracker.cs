@@ -59,7 +59,7 @@ namespace DorriZo.Components
 			TeamIndex friendlyTeam = body.teamComponent.teamIndex;
 			int brand = 0;
 			// Compares squared distances: 25 units becomes 625.
-			const float rangeSqr = 25f * 25f;
+			const float rangeSqr = Modules.WekonosCurseSystem.ArmorRadius * Modules.WekonosCurseSystem.ArmorRadius;
 
 			ReadOnlyCollection<CharacterBody> instances = CharacterBody.readOnlyInstancesList;
 			for (int i = 0; i < instances.Count; i++)

@@ -1,10 +1,11 @@
 using DorriZo.Components;
+using DorriZo.SkillStates;
 using R2API;
 using RoR2;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using R2Networking = UnityEngine.Networking;
+using UnityEngine.Networking;
 
 namespace DorriZo.Modules {
     /// <summary>
@@ -71,15 +72,15 @@ namespace DorriZo.Modules {
             // stacks the victim had before the hit.
             int serpentStacks = self.body ? Buffs.GetSerpentBrand(self.body) : 0;
 
-            if (R2Networking.NetworkServer.active && self.body != null) {
+            if (NetworkServer.active && self.body != null) {
                 if (Buffs.Feared && self.body.HasBuff(Buffs.Feared) &&
                     damageInfo.damage > 0f &&
                     (damageInfo.damageType.damageType & DamageType.DoT) != 0) {
                     // Multiplies DoT damage on Feared targets. For example, a 100 DoT tick becomes
                     // 125, or 140 with WekonosHarvest.
-                    float multiplier = 0.25f;
+                    float multiplier = FearSystem.TerrorDoTBonus;
                     if (TalentSystem.IsSelected(damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null, ObrenoTalent.WekonosHarvest)) {
-                        multiplier = 0.4f;
+                        multiplier = FearSystem.EnhancedTerrorDoTBonus;
                     }
 
                     damageInfo.damage *= 1f + multiplier;
@@ -88,7 +89,7 @@ namespace DorriZo.Modules {
 
             // Runs after the fear bonus, so the redirect caps come from the already-amplified
             // damage.
-            if (R2Networking.NetworkServer.active &&
+            if (NetworkServer.active &&
                 !isRedirectingWardDamage &&
                 damageInfo.damage > 0f &&
                 self.body != null &&
@@ -96,7 +97,7 @@ namespace DorriZo.Modules {
                 TryRedirectWardDamage(self.body, damageInfo);
             }
 
-            if (R2Networking.NetworkServer.active && damageInfo.damage > 0f && self.body && damageInfo.inflictor) {
+            if (NetworkServer.active && damageInfo.damage > 0f && self.body && damageInfo.inflictor) {
                 if (damageInfo.inflictor.GetComponent<CobraProjectile>()) {
                     // WekonosCurse makes each cobra hit add 2 stacks instead of 1.
                     int brandToAdd = TalentSystem.IsSelected(damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null, ObrenoTalent.WekonosCurse) ? 2 : 1;
@@ -119,7 +120,7 @@ namespace DorriZo.Modules {
             orig(self, damageInfo);
 
             // Shares the final damage value after the multipliers and ward redirect above.
-            if (R2Networking.NetworkServer.active) {
+            if (NetworkServer.active) {
                 if (!isSharingBrandDamage &&
                     !damageInfo.rejected &&
                     serpentStacks > 0 &&
@@ -139,7 +140,7 @@ namespace DorriZo.Modules {
 
             TeamIndex sourceTeamIndex = body.teamComponent.teamIndex;
             // A 15 m radius, compared as a squared distance to avoid a square root.
-            float sqrRadius = 15f * 15f;
+            float sqrRadius = SpiritPact.ProtectionRedirectRange * SpiritPact.ProtectionRedirectRange;
             wardTargets.Clear();
 
             var bodies = CharacterBody.readOnlyInstancesList;
@@ -173,8 +174,8 @@ namespace DorriZo.Modules {
             // Example with 200 damage: each ward takes up to 20, and the total is capped at 150.
             // Three wards redirect 60, so Obreno takes 140. The cap is only reached at the 8th
             // ward, which gets 10.
-            float redirectPerWardCap = damageInfo.damage * 0.1f;
-            float redirectTotalCap = damageInfo.damage * 0.75f;
+            float redirectPerWardCap = damageInfo.damage * SpiritPact.ProtectionRedirectFraction;
+            float redirectTotalCap = damageInfo.damage * SpiritPact.ProtectionMaxRedirectFraction;
             float totalRedirected = 0f;
 
             // Keeps hits caused by the redirected damage from redirecting again.

@@ -234,7 +234,7 @@ namespace DorriZo.SkillStates
                 ritual = target.gameObject.AddComponent<RitualMagicController>();
 
             // The buff lasts effectDuration, so the talent lengthens it to 6s as well.
-            ritual.Apply(RitualMagicSource.SpiritPact, effectDuration, 1, 1);
+            ritual.Apply(RitualMagicSource.SpiritPact, effectDuration, RitualMagicController.SpiritPactMaxStacks, 1);
         }
 
         private HurtBox FindAssistTarget(Ray aimRay, Vector3 origin)
