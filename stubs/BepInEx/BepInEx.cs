@@ -1,6 +1,5 @@
 // Stand-in for BepInEx's plug-in base class, plug-in attributes and chainloader; not BepInEx.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -59,12 +58,9 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-
         // The stand-in's own surface: the host starts every plug-in DLL found in the folder.
         public static void Start(string pluginsFolder, string configFolder)
         {
-            PluginInfos.Clear();
             // A start is a fresh session for what the plug-ins register with the host libraries.
             R2API.LanguageAPI.tokens.Clear();
             R2API.SoundAPI.SoundBanks.banks.Clear();
@@ -83,7 +79,6 @@ namespace BepInEx.Bootstrap
                     if (meta == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type))
                         continue;
                     var info = new PluginInfo { Metadata = meta, Location = Path.GetFullPath(dll) };
-                    PluginInfos[meta.GUID] = info;
                     BaseUnityPlugin.pendingInfo = info;
                     BaseUnityPlugin.pendingConfigFolder = Path.GetFullPath(configFolder);
                     try { new GameObject(meta.Name).AddComponent(type); }
