@@ -100,12 +100,18 @@ namespace DorriZo.Tests
             Assert.InRange(toFull, reload - Frame, reload + 3f * Frame);
             float before = Lost(enemy);
             Until(() => Stun(enemy) > 0f, 1f);
+            SnakeTossProjectile toss = Object.FindObjectsOfType<SnakeTossProjectile>().Single();
+            var ghost = toss.GetComponent<RoR2.Projectile.ProjectileController>().ghost.GetComponent<ChildLocator>();
             Assert.Equal(Tuning.SnakeTossStunBase.Value, Stun(enemy), 3);
             Assert.Equal(obreno.damage * Projectiles.SnakeTossDamageCoefficient, Lost(enemy) - before, 2);
             Assert.Equal(1, Buffs.GetStunFatigue(enemy));
-            // The snake's ghost keeps the wyrm's first 8 segments.
-            GameObject ghost = Projectiles.SnakeTossProjectilePrefab.GetComponent<RoR2.Projectile.ProjectileController>().ghostPrefab;
-            Assert.Equal(8, ghost.GetComponent<RoR2.Projectile.ProjectileWormGhostController>().transforms.Length);
+            // The snake's ghost keeps the wyrm's first 8 segments; the retract draws them to the Head.
+            var segments = ghost.GetComponent<RoR2.Projectile.ProjectileWormGhostController>().transforms;
+            Assert.Equal(8, segments.Length);
+            float spread = 0f;
+            for (; toss; Host.Step(Frame))
+                spread = segments.Max(s => Vector3.Distance(ghost.FindChild(s.childName).position, ghost.FindChild("Head").position));
+            Assert.InRange(spread, 0f, 0.05f);
         }
 
         [Fact]

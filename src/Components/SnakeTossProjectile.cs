@@ -35,7 +35,6 @@ namespace DorriZo.Components
 		void Awake()
 		{
 			singleImpact = GetComponent<ProjectileSingleTargetImpact>();
-			worm = GetComponent<ProjectileWormGhostController>();
 		}
 
 		void Start()
@@ -174,6 +173,11 @@ namespace DorriZo.Components
 				reducedGravity.enabled = false;
 			}
 
+			// The worm controller lives on the ghost, which the projectile controller spawns when it
+			// starts, so it is taken here rather than in Awake.
+			var controller = GetComponent<ProjectileController>();
+			worm = controller != null && controller.ghost != null ? controller.ghost.GetComponent<ProjectileWormGhostController>() : null;
+
 			// The worm controller is stopped so it no longer moves the bones the retract loop now
 			// drives.
 			if (worm != null)
@@ -181,7 +185,6 @@ namespace DorriZo.Components
 				worm.enabled = false;
 			}
 
-			var controller = GetComponent<ProjectileController>();
 			if (controller == null || controller.ghost == null)
 			{
 				return;
